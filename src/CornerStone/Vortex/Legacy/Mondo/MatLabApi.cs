@@ -1,0 +1,6 @@
+namespace Ixviro.Mondo
+{
+    public class MatLabApi
+    {
+    }
+}
