@@ -141,6 +141,8 @@ namespace Ixviro.Mondo
                 var mondoRecordQueueItem = new MondoRecordQueueItem(mondoRecord, false, false);
                 WriteMondoRecord(mondoRecordQueueItem);
             }
+
+            _binaryWriter?.Flush();
         }
 
         public void Flush()
@@ -324,7 +326,7 @@ namespace Ixviro.Mondo
 
             try
             {
-                using(var streamWriter = new StreamWriter(filePath + "\\MondoExport.csv", false, Encoding.UTF8))
+                using(var streamWriter = new StreamWriter(Path.Combine(filePath, "MondoExport.csv"), false, Encoding.UTF8))
                 {
                     streamWriter.Write("Version");
                     streamWriter.Write(',');
