@@ -18,9 +18,15 @@ namespace Ixviro.Mondo.Tests
             _filePath = Path.Combine(_folder, "buffer.log");
         }
 
+        /// <summary>
+        /// Deletes the files and leaves the folders: a folder buffer's watcher may still list them.
+        /// </summary>
         public void Dispose()
         {
-            Directory.Delete(_folder, true);
+            foreach(var file in Directory.GetFiles(_folder, "*", SearchOption.AllDirectories))
+            {
+                File.Delete(file);
+            }
         }
 
         protected static MondoRecord Record(byte type, ulong id, double value, DateTime dateTime)
