@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using Ixviro.Mondo;
 using Xunit;
 using FileSpan = Ixviro.Mondo.FolderBasedMondoBuffer.FileSpan;
 

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using Ixviro.Mondo;
 using Xunit;
 
 namespace Ixviro.Mondo.Tests
