@@ -130,7 +130,7 @@ namespace Ixviro.Mondo
 
         public MondoStreams() => Ids = new HashSet<ulong>();
 
-        public MondoStreams(IEnumerable<ulong> ids) => Ids = new HashSet<ulong>(ids);
+        public MondoStreams(IEnumerable<ulong> ids) => Ids = new HashSet<ulong>(ids ?? Enumerable.Empty<ulong>());
 
         /// <summary>
         /// In UTC.
@@ -233,7 +233,8 @@ namespace Ixviro.Mondo
 
         public bool Overlaps(ulong[] ids, DateTime beginDateTime, DateTime endDateTime) =>
             (BeginDateTime <= beginDateTime && beginDateTime <= EndDateTime || // Left overlaps with existing
-            BeginDateTime <= endDateTime && endDateTime <= EndDateTime) &&  // Right overlaps with existing
+            BeginDateTime <= endDateTime && endDateTime <= EndDateTime || // Right overlaps with existing
+            beginDateTime <= BeginDateTime && EndDateTime <= endDateTime) && // Encloses existing
             Contains(ids);
 
         public bool Contains(ulong[] ids) => ids.All(id => Ids.Contains(id));

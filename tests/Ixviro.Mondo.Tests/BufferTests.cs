@@ -42,11 +42,10 @@ namespace Ixviro.Mondo.Tests
                 buffer.Append(new[] { Record(2, 1, 12, T0.AddMinutes(12)) });
 
                 Assert.Equal(MondoHeader.HeaderSize + 13 * MondoRecord.RecordSize, new FileInfo(_filePath).Length);
-                Assert.Equal(Enumerable.Range(0, 13).Select(i => (double)i), buffer.GetEnumerable().Select(r => r.Value));
-
-                var range = buffer.GetEnumerable(T0.AddMinutes(5), T0.AddMinutes(8)).Select(r => r.Value).ToList();
-                Assert.InRange(range.First(), 4, 5); // the seek may land on the record just before the start
-                Assert.Equal(8, range.Last());
+                var records = buffer.GetEnumerable();
+                Assert.Equal(13, records.Count());
+                Assert.Equal(Enumerable.Range(0, 13).Select(i => (double)i), records.Select(r => r.Value));
+                Assert.Equal(new[] { 5.0, 6, 7, 8 }, buffer.GetEnumerable(T0.AddMinutes(5), T0.AddMinutes(8)).Select(r => r.Value));
 
                 Assert.Equal(new[] { 12.0 }, buffer.GetEnumerable(DateTime.MinValue, DateTime.MaxValue, 2, new ulong[] { 1 }).Select(r => r.Value));
                 Assert.Equal(new[] { 1.0, 3.0, 5.0 }, buffer.GetEnumerable(DateTime.MinValue, T0.AddMinutes(5), 1, new ulong[] { 2 }).Select(r => r.Value));
@@ -99,7 +98,7 @@ namespace Ixviro.Mondo.Tests
                 Assert.Equal(new[] { second, third }, Directory.GetFiles(_folder).Select(Path.GetFileName).OrderBy(name => name));
                 Assert.Equal(new[] { 1.0, 2.0 }, buffer.GetEnumerable(T0, T0 + span * 3).Select(r => r.Value));
                 Assert.Equal(new[] { 2.0 }, buffer.GetEnumerable(T0 + span * 2, T0 + span * 3).Select(r => r.Value));
-                Assert.Equal(2.0, buffer.GetEnumerable(T0 + span * 1.5, T0 + span * 2.25).Last().Value);
+                Assert.Equal(new[] { 2.0 }, buffer.GetEnumerable(T0 + span * 1.5, T0 + span * 2.25).Select(r => r.Value));
             }
         }
 
@@ -116,6 +115,26 @@ namespace Ixviro.Mondo.Tests
 
             var after = DateTime.UtcNow.ToString("yyyyMMddHH") + ".log";
             Assert.Contains(Path.GetFileName(Assert.Single(Directory.GetFiles(_folder))), new[] { before, after });
+        }
+
+        [Fact]
+        public void FolderBuffer_OpensBesideFilesNotNamedByDate()
+        {
+            File.WriteAllText(Path.Combine(_folder, "notadate00.log"), "");
+
+            using(var buffer = new FolderBasedMondoBuffer(_folder, _ => { }, FileSpan.Hour, TimeSpan.FromDays(1), false))
+            {
+                Assert.Empty(buffer.GetEnumerable());
+            }
+        }
+
+        [Fact]
+        public void FolderBuffer_ReleasesItsWatcherOnDispose()
+        {
+            for(var i = 0; i < 200; ++i) // more than Linux's default limit of 128 watchers
+            {
+                new FolderBasedMondoBuffer(_folder, _ => { }, FileSpan.Hour, TimeSpan.FromDays(1), false).Dispose();
+            }
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -32,6 +33,7 @@ namespace Ixviro.Mondo.Tests
             var streams = ramBuffer.ExtractMondoStreams(T0, T0.AddMinutes(1), MondoRecord.UnknownType, _ids, _specialTypes);
             Assert.Equal(new[] { 1, double.NaN, 3, 4 }, streams.TraceData(1).Values);
             Assert.Equal(new[] { 2, double.NaN }, streams.TraceData(2).Values);
+            Assert.Equal(new[] { 2, double.NaN }, ramBuffer.ExtractMondoStreams(T0, T0.AddMinutes(1), MondoRecord.UnknownType, null, _specialTypes).TraceData(2).Values);
 
             using(var fileBuffer = new FileBasedMondoBuffer(_filePath, _ => { }))
             {
@@ -39,6 +41,7 @@ namespace Ixviro.Mondo.Tests
                 var thinned = fileBuffer.ExtractMondoStreams(T0, T0.AddMinutes(1), MondoRecord.UnknownType, _ids, _specialTypes,
                     TimeSpan.FromSeconds(1), CancellationToken.None);
                 Assert.Equal(new[] { 1, double.NaN, 3 }, thinned.TraceData(1).Values);
+                Assert.Equal(new[] { 2, double.NaN }, fileBuffer.ExtractMondoStreams(T0, T0.AddMinutes(1), MondoRecord.UnknownType, null, _specialTypes).TraceData(2).Values);
 
                 Assert.Throws<OperationCanceledException>(() => fileBuffer.ExtractMondoStreams(T0, T0.AddMinutes(1),
                     MondoRecord.UnknownType, _ids, _specialTypes, new CancellationToken(true)));
@@ -62,6 +65,7 @@ namespace Ixviro.Mondo.Tests
             Assert.False(clone.Matches(_ids, T0, T0.AddMinutes(5)));
             Assert.True(clone.Overlaps(_ids, T0.AddMinutes(-5), T0.AddMinutes(5)));
             Assert.True(clone.Overlaps(_ids, T0.AddMinutes(5), T0.AddMinutes(15)));
+            Assert.True(clone.Overlaps(_ids, T0.AddMinutes(-5), T0.AddMinutes(15)));
             Assert.False(clone.Overlaps(_ids, T0.AddMinutes(11), T0.AddMinutes(15)));
             Assert.False(clone.Contains(new ulong[] { 1, 3 }));
         }
@@ -88,18 +92,28 @@ namespace Ixviro.Mondo.Tests
         {
             var exportFolder = Directory.CreateDirectory(Path.Combine(_folder, "export")).FullName;
 
-            using(var buffer = new FileBasedMondoBuffer(_filePath, _ => { }))
-            {
-                buffer.Append(Minutes(3));
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE"); // a comma for the decimal separator
 
-                Assert.True(buffer.TryExport(exportFolder, DateTime.MinValue, T0.AddMinutes(1), new Translator()));
-                Assert.False(buffer.TryExport(Path.Combine(_folder, "missing"), DateTime.MinValue, T0, new Translator()));
+            try
+            {
+                using(var buffer = new FileBasedMondoBuffer(_filePath, _ => { }))
+                {
+                    buffer.Append(new[] { Record(1, 1, 0.5, T0), Record(1, 2, 1, T0.AddMinutes(1)), Record(1, 1, 2, T0.AddMinutes(2)) });
+
+                    Assert.True(buffer.TryExport(exportFolder, DateTime.MinValue, T0.AddMinutes(1), new Translator()));
+                    Assert.False(buffer.TryExport(Path.Combine(_folder, "missing"), DateTime.MinValue, T0, new Translator()));
+                }
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
             }
 
             Assert.Equal(new[]
             {
                 "Version,DateTime,Type,Id,Value,Other,Name,Unit",
-                $"3,{T0.ToLocalTime():o},1,X1,0,0,Sensor 1,mV",
+                $"3,{T0.ToLocalTime():o},1,X1,0.5,0,Sensor 1,mV",
                 $"3,{T0.AddMinutes(1).ToLocalTime():o},1,X2,1,0,Sensor 2,mV"
             }, File.ReadAllLines(Path.Combine(exportFolder, "MondoExport.csv")));
         }
@@ -117,6 +131,7 @@ namespace Ixviro.Mondo.Tests
 
                 var axis = buffer.ComputeAxis(10);
                 Assert.Equal((T0.AddSeconds(minSeconds), T0.AddSeconds(maxSeconds)), (axis.MinValue, axis.MaxValue));
+                Assert.Equal((T0.AddSeconds(firstSeconds), T0.AddSeconds(lastSeconds)), (buffer.DateRange.MinValue, buffer.DateRange.MaxValue));
             }
         }
     }

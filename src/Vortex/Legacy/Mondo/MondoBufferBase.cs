@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -179,7 +180,15 @@ namespace Ixviro.Mondo
         
         public DateRange ComputeAxis(int interval)
         {
-            var result = DateRange;
+            var dateRange = DateRange;
+            var result = new DateRange();
+
+            if(dateRange.HasValue)
+            {
+                result.AddValue(dateRange.MinValue);
+                result.AddValue(dateRange.MaxValue);
+            }
+
             result.ComputeAxis(interval);
 
             return result;
@@ -363,7 +372,7 @@ namespace Ixviro.Mondo
                         streamWriter.Write(',');
                         streamWriter.Write("X" + mondoRecord.Id.ToString());
                         streamWriter.Write(',');
-                        streamWriter.Write(mondoRecord.Value.ToString("r"));
+                        streamWriter.Write(mondoRecord.Value.ToString("r", CultureInfo.InvariantCulture));
                         streamWriter.Write(',');
                         streamWriter.Write(mondoRecord.Other.ToString());
 

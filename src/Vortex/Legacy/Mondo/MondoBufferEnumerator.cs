@@ -78,6 +78,12 @@ namespace Ixviro.Mondo
 
         public IEnumerator<MondoRecord> GetEnumerator()
         {
+            if(_done || _alreadyDisposed)
+            {
+                _alreadyDisposed = false;
+                Reset();
+            }
+
             return this;
         }
 
@@ -137,6 +143,11 @@ namespace Ixviro.Mondo
                     return false;
                 }
 
+                if(Current.DateTime < _beginDateTime)
+                {
+                    continue;
+                }
+
                 if(_type != 255 && _type != Current.Type)
                 {
                     continue;
@@ -156,8 +167,7 @@ namespace Ixviro.Mondo
         public void Reset()
         {
             _fileNames.Reset();
-            _fileNames.MoveNext();
-            OpenBinaryReader(_fileNames.Current);
+            OpenBinaryReader(_fileNames.MoveNext() ? _fileNames.Current : null);
             Seek(_beginDateTime);
             Current = MondoRecord.Empty;
             _done = false;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Ixviro.Cornerstone.Common;
@@ -58,6 +59,16 @@ namespace Ixviro.Mondo
             _fileSystemWatcher.EnableRaisingEvents = true;
 
             MaintainFolder();
+        }
+
+        protected override void Dispose(bool isDisposing)
+        {
+            if(isDisposing)
+            {
+                _fileSystemWatcher.Dispose();
+            }
+
+            base.Dispose(isDisposing);
         }
 
         private int BaseFileNameLength
@@ -131,8 +142,11 @@ namespace Ixviro.Mondo
                     {
                         fileName = fileName + "0000";
 
-                        var dateTime = new DateTime(int.Parse(fileName.Substring(0, 4)), int.Parse(fileName.Substring(4, 2)), int.Parse(fileName.Substring(6, 2)),
-                            int.Parse(fileName.Substring(8, 2)), int.Parse(fileName.Substring(10, 2)), 0, 0, DateTimeKind.Utc);
+                        if(!DateTime.TryParseExact(fileName.Substring(0, 12), "yyyyMMddHHmm", CultureInfo.InvariantCulture,
+                            DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out var dateTime))
+                        {
+                            continue;
+                        }
 
                         folderDateRange.AddValue(dateTime);
                     }
