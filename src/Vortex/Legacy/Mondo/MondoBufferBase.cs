@@ -399,12 +399,12 @@ namespace Ixviro.Mondo
 
         public static long Records(long streamLength)
         {
-            return Math.Max(0, (streamLength - 1024) / 30);
+            return Math.Max(0, (streamLength - MondoHeader.HeaderSize) / MondoRecord.RecordSize);
         }
 
         public static long Offset(long record)
         {
-            return 1024 + record * 30;
+            return MondoHeader.HeaderSize + record * MondoRecord.RecordSize;
         }
 
         private void WriteThread()

@@ -31,11 +31,11 @@ namespace Ixviro.Mondo
             Reset();
         }
 
-        public MondoBufferEnumerator(IEnumerable<string> fileNames, DateTime beginDateTime, DateTime endDateTime) : this(fileNames, beginDateTime, endDateTime, 255, null)
+        public MondoBufferEnumerator(IEnumerable<string> fileNames, DateTime beginDateTime, DateTime endDateTime) : this(fileNames, beginDateTime, endDateTime, MondoRecord.UnknownType, null)
         {
         }
 
-        public MondoBufferEnumerator(IEnumerable<string> fileNames) : this(fileNames, DateTime.MinValue, DateTime.MaxValue, 255, null)
+        public MondoBufferEnumerator(IEnumerable<string> fileNames) : this(fileNames, DateTime.MinValue, DateTime.MaxValue, MondoRecord.UnknownType, null)
         {
         }
 
@@ -148,7 +148,7 @@ namespace Ixviro.Mondo
                     continue;
                 }
 
-                if(_type != 255 && _type != Current.Type)
+                if(_type != MondoRecord.UnknownType && _type != Current.Type)
                 {
                     continue;
                 }
