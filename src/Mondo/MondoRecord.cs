@@ -53,9 +53,7 @@ namespace Ixviro.Mondo
             buffer[0] = CurrentVersion;
             buffer[1] = Type;
             Array.Copy(BitConverter.GetBytes(Id), 0, buffer, 2, 8);
-            var dateTime = DateTime;
-            dateTime = dateTime.ToUniversalTime();
-            Array.Copy(BitConverter.GetBytes(dateTime.Ticks), 0, buffer, 10, 8);
+            Array.Copy(BitConverter.GetBytes(DateTime.ToUniversalTime().Ticks), 0, buffer, 10, 8);
             Array.Copy(BitConverter.GetBytes(Value), 0, buffer, 18, 8);
             Array.Copy(BitConverter.GetBytes(Other), 0, buffer, 26, 4);
             binaryWriter.Write(buffer, 0, RecordSize);

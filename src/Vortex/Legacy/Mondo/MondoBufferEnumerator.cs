@@ -96,15 +96,9 @@ namespace Ixviro.Mondo
         {
             get
             {
-                var result = new SeekContext
-                {
-                    First = {Record = 0},
-                    Last = {Record = Records() - 1}
-                };
-
                 var dateRange = new DateRange();
-                dateRange.AddValue(GetDate(result.First.Record));
-                dateRange.AddValue(GetDate(result.Last.Record));
+                dateRange.AddValue(GetDate(0));
+                dateRange.AddValue(GetDate(Records() - 1));
 
                 return dateRange;
             }

@@ -118,7 +118,7 @@ namespace Ixviro.Mondo
             var folderDateRange = new DateRange();
             var filesCount = 0;
 
-            foreach(var file in Directory.EnumerateFiles(_folderPath).OrderByDescending(@file => @file))
+            foreach(var file in Directory.EnumerateFiles(_folderPath).OrderByDescending(file => file))
             {
                 var fileName = Path.GetFileNameWithoutExtension(file);
 
